@@ -202,6 +202,7 @@ namespace Asio4Net
             catch (System.Exception ex)
             {
                 m_sLastError = ex.Message;
+                m_bASIOInterfaceDLLNotFound = ex is DllNotFoundException;
                 Trace.Write(m_sLastError);
             }
 
@@ -405,7 +406,7 @@ namespace Asio4Net
             // never delivered.
             ASIO4NETInitDataBuffers(m_uASIO4NETBufferLength);
 
-            if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet? "OK" : "OK"));
+            if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet? "OK" : "NOK"));
 		    return (bRet);
         }
 
@@ -443,7 +444,7 @@ namespace Asio4Net
                 m_sLastError = ex.Message;
                 Trace.Write(m_sLastError);
             }
-            if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet ? "OK" : "OK"));
+            if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet ? "OK" : "NOK"));
             return (bRet);
         }
 
@@ -469,7 +470,7 @@ namespace Asio4Net
                 m_sLastError = ex.Message;
                 Trace.Write(m_sLastError);
             }
-            if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet ? "OK" : "OK"));
+            if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet ? "OK" : "NOK"));
 
             return (bRet);
         }
