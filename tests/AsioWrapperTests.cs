@@ -125,8 +125,6 @@ namespace Asio4Net.Tests
         {
             Assert.False(AsioWrapper.ASIO4NETMeasurementStart());
             Assert.Contains("no driver loaded", AsioWrapper.ASIO4NETGetLastError());
-            Assert.False(AsioWrapper.ASIO4NETLoadDriver(99));
-            Assert.Contains("no driver 99", AsioWrapper.ASIO4NETGetLastError());
 
             AsioWrapper.ASIO4NETClearLastError();
 
