@@ -37,11 +37,12 @@ namespace Asio4Net
             {
                 Thread.Sleep(nStepInterval);
             }
-            // On timeout the block is dropped. The write index does not advance, so the page keeps
-            // its earlier contents at this position.
+            // On timeout the block is dropped and released, so the driver is not left waiting. The
+            // write index does not advance, so the page keeps its earlier contents at this position.
             if (nCountLoop >= nCheckCounter)
             {
                 Trace.WriteLine(String.Format("*** {0}failed: Timeout {1} ms. Application did not take over data.", "ASIO4NETDataAvailableCallback()...", nMaxTestMilliSecs));
+                NativeMethods.ASIOInterfaceReleaseData();
                 return;
             }
             // A callback can arrive before ASIO4NETInitDataBuffers has built the pages. The native
@@ -73,8 +74,9 @@ namespace Asio4Net
             // Example: page 1024, block 256, so every 4th callback completes a page.
             if (m_uASIO4NETBufferWriteIndex == m_uASIO4NETBufferLength)
             {   m_uASIO4NETBufferWriteIndex = 0;
-                // The page is handed to the application before the indices swap, so
-                // ASIO4NETDataAvailable sees it through the new read index.
+                // The page is handed to the application before the write index moves on. The read
+                // index moves only in ASIO4NETReleaseData, so a page the application still holds
+                // stays its read page.
                 m_abWaitForApplicationToReadData[m_uWechselBufferIndexWrite] = true;
 
                 // The swap is written out for exactly two pages; it must be changed along with
@@ -82,12 +84,10 @@ namespace Asio4Net
                 if (m_uWechselBufferIndexWrite == 0)
                 {
                     m_uWechselBufferIndexWrite = 1;
-                    m_uWechselBufferIndexRead = 0;
                 }
                 else
                 {
                     m_uWechselBufferIndexWrite = 0;
-                    m_uWechselBufferIndexRead = 1;
                 }
             }
         }
@@ -376,8 +376,8 @@ namespace Asio4Net
         }
 
         /// <summary>
-        /// The data pages are rebuilt after the native start, using the page length kept from the
-        /// previous ASIO4NETInitDataBuffers call.
+        /// The data pages are rebuilt before the native start, using the page length kept from the
+        /// previous ASIO4NETInitDataBuffers call, so no callback sees them replaced.
         /// </summary>
         public static Boolean ASIO4NETMeasurementStart()
         {
@@ -391,6 +391,10 @@ namespace Asio4Net
                 Trace.WriteLine("*** " + sCalledWithParams + " not called (missing 'ASIOInterface64.dll')");
                 return (bRet);
             }
+            // Rebuilding resets the write index and page selection, so data from an earlier run is
+            // never delivered.
+            ASIO4NETInitDataBuffers(m_uASIO4NETBufferLength);
+
             try
             {
                 m_sLastError = "";
@@ -401,10 +405,6 @@ namespace Asio4Net
                 m_sLastError = ex.Message;
                 Trace.Write(m_sLastError);
             }
-
-            // Rebuilding resets the write index and page selection, so data from an earlier run is
-            // never delivered.
-            ASIO4NETInitDataBuffers(m_uASIO4NETBufferLength);
 
             if (m_bDebugFunctionCalls) Trace.WriteLine(String.Format("{0} returns {1}", sCalledWithParams, bRet? "OK" : "NOK"));
 		    return (bRet);
@@ -570,9 +570,9 @@ namespace Asio4Net
                 }
                 m_uASIO4NETBufferWriteIndex = 0;
 
-                // Read starts on the other page than write, so the application never sees the page
-                // being filled as ready.
-                m_uWechselBufferIndexRead = 1;
+                // Read starts on the page that is filled first. Its flag is set only once the page
+                // is full, so the application never sees the page being filled as ready.
+                m_uWechselBufferIndexRead = 0;
                 m_uWechselBufferIndexWrite = 0;
             }
             catch (System.Exception ex)
@@ -602,15 +602,19 @@ namespace Asio4Net
         }
 
         /// <summary>
-        /// Hands the read page back to the callback. Until this is called, the callback waits up to
-        /// 1000 ms and then drops blocks.
+        /// Hands the read page back to the callback and moves the read index to the next page.
+        /// Until this is called, the callback waits up to 1000 ms and then drops blocks.
         /// </summary>
         public static void ASIO4NETReleaseData()
         {
 	        string sCalledWithParams = "ASIO4NETReleaseData()...";
             Trace.WriteLineIf(m_bDebugFunctionCallDuringAcquisition, sCalledWithParams);
 
-            m_abWaitForApplicationToReadData[m_uWechselBufferIndexRead] = false;
+            if (m_abWaitForApplicationToReadData[m_uWechselBufferIndexRead])
+            {
+                m_abWaitForApplicationToReadData[m_uWechselBufferIndexRead] = false;
+                m_uWechselBufferIndexRead = (m_uWechselBufferIndexRead + 1) % nWechselBuffer;
+            }
         }
 
         public static Boolean ASIO4NETSetBufferSize(UInt32 uBufferSize)

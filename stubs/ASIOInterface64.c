@@ -4,8 +4,8 @@
  * Two drivers differ in their number of input channels. While a measurement runs, one thread
  * writes a block of every channel once per block period (paced in real time) and calls the
  * callback on that thread. Channel c carries fullscale_c * sin(2 pi 1000 (c+1) n / rate), n counting
- * samples from the start of the measurement. A block that is not handed back with
- * ASIOInterfaceReleaseData is offered again on the next period instead of being overwritten.
+ * samples from the start of the measurement. Until a block is handed back with
+ * ASIOInterfaceReleaseData, the device waits: it makes no new block and no further callback.
  */
 #include <math.h>
 #include <pthread.h>
@@ -70,8 +70,8 @@ static void *DeviceThread(void *arg)
                     buffers[c][i] = fullScale[c] * sin(2.0 * M_PI * 1000.0 * (c + 1) * (double)(n + i) / sampleRate);
             n += blockLength;
             pending = 1;
+            callback();
         }
-        callback();
     }
     return NULL;
 }

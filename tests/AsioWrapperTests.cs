@@ -91,10 +91,7 @@ namespace Asio4Net.Tests
             Double[] adPage = new Double[nPageLength];
             for (int nPage = 0; nPage < 2; nPage++)
             {
-                Stopwatch watch = Stopwatch.StartNew();
-                while (!AsioWrapper.ASIO4NETDataAvailable() && watch.ElapsedMilliseconds < 2000)
-                    Thread.Sleep(1);
-                Assert.True(AsioWrapper.ASIO4NETDataAvailable());
+                Assert.True(WaitForPage());
 
                 for (UInt32 uChan = 0; uChan < 4; uChan++)
                 {
@@ -112,12 +109,30 @@ namespace Asio4Net.Tests
                 AsioWrapper.ASIO4NETReleaseData();
             }
 
+            // A page held past the callback's 1000 ms wait costs blocks, not the acquisition.
+            Assert.True(WaitForPage());
+            Thread.Sleep(2000);
+            AsioWrapper.ASIO4NETReleaseData();
+            for (int nPage = 0; nPage < 2; nPage++)
+            {
+                Assert.True(WaitForPage(), String.Format("no page {0} after the held page", nPage));
+                AsioWrapper.ASIO4NETReleaseData();
+            }
+
             Double[] adUntouched = { 7.0, 7.0, 7.0, 7.0, 7.0 };
             AsioWrapper.ASIO4NETFillDataArray(ref adUntouched, 4);
             Assert.All(adUntouched, d => Assert.Equal(7.0, d));
 
             Assert.True(AsioWrapper.ASIO4NETMeasurementStop());
             Assert.False(AsioWrapper.ASIO4NETMeasurementRunning());
+        }
+
+        private static Boolean WaitForPage()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!AsioWrapper.ASIO4NETDataAvailable() && watch.ElapsedMilliseconds < 2000)
+                Thread.Sleep(1);
+            return AsioWrapper.ASIO4NETDataAvailable();
         }
 
         [Fact]
