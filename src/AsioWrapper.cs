@@ -431,12 +431,12 @@ namespace Asio4Net
             {
                 m_sLastError = "";
 
-                for (int nChan = 0; nChan < nWechselBuffer; nChan++)
-                    m_abWaitForApplicationToReadData[nChan] = false;
+                for (int nPage = 0; nPage < nWechselBuffer; nPage++)
+                    m_abWaitForApplicationToReadData[nPage] = false;
                 NativeMethods.ASIOInterfaceReleaseData();
                 bRet = NativeMethods.ASIOInterfaceMeasurementStop() != 0;
-                for (int nChan = 0; nChan < nWechselBuffer; nChan++)
-                    m_abWaitForApplicationToReadData[nChan] = false;
+                for (int nPage = 0; nPage < nWechselBuffer; nPage++)
+                    m_abWaitForApplicationToReadData[nPage] = false;
                 NativeMethods.ASIOInterfaceReleaseData();
             }
             catch (System.Exception ex)
