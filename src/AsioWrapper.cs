@@ -797,7 +797,7 @@ namespace Asio4Net
             [DllImport(ASIOInterfaceDllName, CallingConvention = CallingConvention.Cdecl)]
             public static extern Int32 ASIOInterfaceControlPanel();
 
-            // GetChannelNumber ()
+            // GetNumberChannelsAI ()
             [DllImport(ASIOInterfaceDllName, CallingConvention = CallingConvention.Cdecl)]
             public static extern UInt32 ASIOInterfaceGetNumberChannelsAI();
 
@@ -818,10 +818,10 @@ namespace Asio4Net
 
             // SetCallbackPtr ()
             [DllImport(ASIOInterfaceDllName, CallingConvention = CallingConvention.Cdecl)]
-            public static extern void ASIOInterfaceSetCallbackPtr(CallbackDefDataAvailable CallBackDataAVailble);
+            public static extern void ASIOInterfaceSetCallbackPtr(CallbackDefDataAvailable pfDataAvailable);
 
             [DllImport(ASIOInterfaceDllName, CallingConvention = CallingConvention.Cdecl)]
-            public static extern Int32 ASIOInterfaceSetFullScale(UInt32 uChan, Double dFulLScale);
+            public static extern Int32 ASIOInterfaceSetFullScale(UInt32 uChan, Double dFullScale);
 
             [DllImport(ASIOInterfaceDllName, CallingConvention = CallingConvention.Cdecl)]
             public static extern Int32 ASIOInterfaceIsSampleRateAllowed(Double dSampleRate);
