@@ -287,7 +287,7 @@ namespace Asio4Net
             }
             try
             {
-                bRet = NativeMethods.ASIOInterfaceLoadDriver(uIndex) != 0 ? true : false;
+                bRet = NativeMethods.ASIOInterfaceLoadDriver(uIndex) != 0;
             }
             catch (System.Exception ex)
             {
@@ -594,8 +594,7 @@ namespace Asio4Net
         public static Boolean ASIO4NETDataAvailable()
         { 	String sCalledWithParams = "ASIO4NETDataAvailable()...";
 	
-            Boolean bRet = false;
-            bRet = m_abWaitForApplicationToReadData[m_uWechselBufferIndexRead];
+            Boolean bRet = m_abWaitForApplicationToReadData[m_uWechselBufferIndexRead];
 
             if (m_bDebugFunctionCallDuringAcquisition) Trace.WriteLine(sCalledWithParams + " returns " + bRet.ToString());
             return (bRet);
